@@ -523,6 +523,15 @@ namespace TimeFreezeMod
                 // take up to two frames to take effect.
                 HandleHeldObjects();
             }
+
+            // Grab prediction: when the index trigger is pressed, unfreeze a hovered object. The
+            // trigger is down for one frame only, so it is read on every frame.
+            foreach (var hand in new[] { Player.LeftHand, Player.RightHand })
+            {
+                // Check if hovering over a frozen object
+                if (_isFrozen && hand != null && hand.GetIndexButtonDown())
+                    TryUnfreezeForGrab(hand);
+            }
         }
 
         private void ToggleFreeze()
@@ -614,13 +623,6 @@ namespace TimeFreezeMod
                         }
                     }
                 }
-            }
-            
-            // Grab prediction: when the index trigger is pressed, unfreeze a hovered object
-            if (hand.GetIndexButtonDown())
-            {
-                // Check if hovering over a frozen object
-                TryUnfreezeForGrab(hand);
             }
         }
 
