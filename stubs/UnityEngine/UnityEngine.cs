@@ -68,8 +68,6 @@ namespace UnityEngine
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
 
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
     }
 
     public class Component : Object
