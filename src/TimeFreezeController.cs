@@ -52,6 +52,8 @@ namespace TimeFreezeMod
         /// </summary>
         private readonly Dictionary<Rigidbody, BehaviourPuppet> _npcPuppets = new Dictionary<Rigidbody, BehaviourPuppet>(32);
         private readonly Dictionary<Rigidbody, Animator> _npcAnimators = new Dictionary<Rigidbody, Animator>(32);
+        // Bodies that were kinematic before the freeze; the resume cleanup leaves them kinematic.
+        private readonly HashSet<Rigidbody> _kinematicBeforeFreeze = new HashSet<Rigidbody>(256);
 
         /// <summary>
         /// Velocity and AngularVelocity are only applied back when WasKinematic is false.
@@ -85,6 +87,22 @@ namespace TimeFreezeMod
         private Vignette _vignette;
         private ChromaticAberration _chromaticAberration;
         private bool _origPostProcessEnabled;
+        // The volume's values at the freeze, so a reused scene volume gets its own back
+        private float _origSaturation;
+        private float _origContrast;
+        private float _origPostExposure;
+        private Color _origColorFilter;
+        private bool _origBloomActive;
+        private float _origBloomIntensity;
+        private float _origBloomThreshold;
+        private float _origBloomScatter;
+        private Color _origBloomTint;
+        private bool _origVignetteActive;
+        private float _origVignetteIntensity;
+        private float _origVignetteSmoothness;
+        private Color _origVignetteColor;
+        private bool _origChromaticAberrationActive;
+        private float _origChromaticAberrationIntensity;
 
         // Fog & visual state
         private bool _origFogEnabled;
@@ -114,6 +132,7 @@ namespace TimeFreezeMod
         private bool _origSlowTimeEnabled;
         private float _origTimeScale;
         private float _origFixedDeltaTime;
+        private object _origMaxTimeScaleStep;
 
         // Singleton for Harmony patches
         private static TimeFreezeController _instance;
@@ -318,7 +337,7 @@ namespace TimeFreezeMod
             try
             {
                 if (_field_slowMoEnabled != null) _field_slowMoEnabled.SetValue(null, _origSlowTimeEnabled);
-                if (_field_max_timeScaleStep != null) _field_max_timeScaleStep.SetValue(null, RecentlyGrabbedGraceFrames);
+                if (_field_max_timeScaleStep != null) _field_max_timeScaleStep.SetValue(null, _origMaxTimeScaleStep);
             }
             catch (Exception ex)
             {
@@ -441,6 +460,7 @@ namespace TimeFreezeMod
                     // priority.
                     _postProcessVolume.priority = 100f;
                     _postProcessVolume.profile = ScriptableObject.CreateInstance<VolumeProfile>();
+                    _postProcessVolume.enabled = false;
                 }
 
                 var profile = _postProcessVolume.profile;
@@ -453,10 +473,9 @@ namespace TimeFreezeMod
                 if (!profile.TryGet<ChromaticAberration>(out _chromaticAberration))
                     _chromaticAberration = profile.Add<ChromaticAberration>(true);
 
-                // The volume stays off until a freeze. ApplyContrast turns it on, and the resume
-                // puts back the state saved here.
+                // A volume made here stays off until a freeze; a reused one keeps its state.
+                // ApplyContrast turns it on, and the resume puts back the state saved here.
                 _origPostProcessEnabled = _postProcessVolume.enabled;
-                _postProcessVolume.enabled = false;
             }
             catch (Exception ex)
             {
@@ -842,6 +861,9 @@ namespace TimeFreezeMod
             // setting the time scale to 0, so the player keeps moving at normal speed.
             UnityEngine.Time.fixedDeltaTime = 0.02f; // Reset to default
 
+            // Saved before ForceTimeManagerNormal sets it to 0, so the resume can put it back
+            if (_field_max_timeScaleStep != null) _origMaxTimeScaleStep = _field_max_timeScaleStep.GetValue(null);
+
             // Try to call TimeManager.RESET_TIMESCALE() to stop UGC slow-mo
             TryCallTimeManager("RESET_TIMESCALE");
             TrySetTimeManagerSlowMo(false);
@@ -878,6 +900,12 @@ namespace TimeFreezeMod
                         rb.velocity = f.Velocity;
                         rb.angularVelocity = f.AngularVelocity;
                     }
+
+                    // A held NPC body left _frozenObjects, so its puppet and animator run again here
+                    if (_npcPuppets.TryGetValue(rb, out var puppet) && puppet != null)
+                        puppet.enabled = true;
+                    if (_npcAnimators.TryGetValue(rb, out var animator) && animator != null)
+                        animator.enabled = true;
                 }
             }
             // This runs before UnfreezeRigidbodies. Held bodies were already taken out of
@@ -912,8 +940,8 @@ namespace TimeFreezeMod
         {
             // This runs after all saved states are restored. It makes any kinematic body outside
             // the player and NPCs dynamic if it weighs under 0.5 or its name contains "case",
-            // "shell" or "debris" in any case, even if it was kinematic before the freeze. A 0.3
-            // kg kinematic prop becomes dynamic here.
+            // "shell" or "debris" in any case, unless it was kinematic before the freeze. A 0.3
+            // kg prop made kinematic while time stood still becomes dynamic here.
             var allRbs = UnityEngine.Resources.FindObjectsOfTypeAll<Rigidbody>();
             int cleaned = 0;
             
@@ -923,6 +951,9 @@ namespace TimeFreezeMod
                 
                 // Skip player objects
                 if (_playerRbs.Contains(rb)) continue;
+
+                // Kinematic by design
+                if (_kinematicBeforeFreeze.Contains(rb)) continue;
                 
                 // Check if this is an NPC
                 if (IsNPCRigidbody(rb)) continue;
@@ -1047,7 +1078,7 @@ namespace TimeFreezeMod
         }
 
         /// <summary>
-        /// This must run before any fog or light change, because it captures what
+        /// This must run before any fog, light or volume change, because it captures what
         /// RestoreVisualState writes back. Directional lights are neither saved nor tinted.
         /// </summary>
         private void BackupVisualState()
@@ -1055,6 +1086,34 @@ namespace TimeFreezeMod
             _origFogEnabled = RenderSettings.fog;
             _origFogColor = RenderSettings.fogColor;
             _origFogDensity = RenderSettings.fogDensity;
+
+            if (_colorAdjustments != null)
+            {
+                _origSaturation = _colorAdjustments.saturation.value;
+                _origContrast = _colorAdjustments.contrast.value;
+                _origPostExposure = _colorAdjustments.postExposure.value;
+                _origColorFilter = _colorAdjustments.colorFilter.value;
+            }
+            if (_bloom != null)
+            {
+                _origBloomActive = _bloom.active;
+                _origBloomIntensity = _bloom.intensity.value;
+                _origBloomThreshold = _bloom.threshold.value;
+                _origBloomScatter = _bloom.scatter.value;
+                _origBloomTint = _bloom.tint.value;
+            }
+            if (_vignette != null)
+            {
+                _origVignetteActive = _vignette.active;
+                _origVignetteIntensity = _vignette.intensity.value;
+                _origVignetteSmoothness = _vignette.smoothness.value;
+                _origVignetteColor = _vignette.color.value;
+            }
+            if (_chromaticAberration != null)
+            {
+                _origChromaticAberrationActive = _chromaticAberration.active;
+                _origChromaticAberrationIntensity = _chromaticAberration.intensity.value;
+            }
             
             // Backup all lights - including player lights for close-up effects
             _cachedLights = UnityEngine.Resources.FindObjectsOfTypeAll<Light>();
@@ -1077,8 +1136,8 @@ namespace TimeFreezeMod
         }
 
         /// <summary>
-        /// Colour-adjustment parameters are set to neutral values here, not to values read before
-        /// the freeze.
+        /// The volume's parameters are set back to the values BackupVisualState read before the
+        /// freeze.
         /// </summary>
         private void RestoreVisualState()
         {
@@ -1086,21 +1145,35 @@ namespace TimeFreezeMod
             if (_postProcessVolume != null)
                 _postProcessVolume.enabled = _origPostProcessEnabled;
             
-            // Restore color adjustments to neutral (Volume may be enabled again)
+            // Restore color adjustments (Volume may be enabled again)
             if (_colorAdjustments != null)
             {
-                _colorAdjustments.saturation.value = 0f;
-                _colorAdjustments.contrast.value = 0f;
-                _colorAdjustments.postExposure.value = 0f;
-                _colorAdjustments.colorFilter.value = Color.white;
+                _colorAdjustments.saturation.value = _origSaturation;
+                _colorAdjustments.contrast.value = _origContrast;
+                _colorAdjustments.postExposure.value = _origPostExposure;
+                _colorAdjustments.colorFilter.value = _origColorFilter;
             }
 
             if (_bloom != null)
-                _bloom.active = false;
+            {
+                _bloom.active = _origBloomActive;
+                _bloom.intensity.value = _origBloomIntensity;
+                _bloom.threshold.value = _origBloomThreshold;
+                _bloom.scatter.value = _origBloomScatter;
+                _bloom.tint.value = _origBloomTint;
+            }
             if (_vignette != null)
-                _vignette.active = false;
+            {
+                _vignette.active = _origVignetteActive;
+                _vignette.intensity.value = _origVignetteIntensity;
+                _vignette.smoothness.value = _origVignetteSmoothness;
+                _vignette.color.value = _origVignetteColor;
+            }
             if (_chromaticAberration != null)
-                _chromaticAberration.active = false;
+            {
+                _chromaticAberration.active = _origChromaticAberrationActive;
+                _chromaticAberration.intensity.value = _origChromaticAberrationIntensity;
+            }
 
             // Restore fog
             RenderSettings.fog = _origFogEnabled;
@@ -1156,6 +1229,7 @@ namespace TimeFreezeMod
             // Old entries are dropped here. This relies on UnfreezeRigidbodies having restored
             // them at the previous resume.
             _frozenObjects.Clear();
+            _kinematicBeforeFreeze.Clear();
             CachePlayerRigidbodies();
 
             // Find ALL rigidbodies (including NPCs)
@@ -1174,6 +1248,7 @@ namespace TimeFreezeMod
                     Velocity = rb.velocity,
                     AngularVelocity = rb.angularVelocity
                 });
+                if (rb.isKinematic) _kinematicBeforeFreeze.Add(rb);
 
                 rb.isKinematic = true;
                 rb.velocity = Vector3.zero;

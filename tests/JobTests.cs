@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.PuppetMasta;
@@ -139,10 +140,18 @@ namespace TimeFreeze.Tests
         {
             var existing = new GameObject("SceneVolume").AddComponent<Volume>();
             existing.profile = ScriptableObject.CreateInstance<VolumeProfile>();
-            existing.profile.Add<ColorAdjustments>();
-            Start("x");
+            var colour = existing.profile.Add<ColorAdjustments>();
+            colour.saturation.value = 20f;
+            existing.profile.Add<Bloom>().intensity.value = 2f;
+            Start();
+            Assert.True(existing.enabled);
+            Run("x");
             Assert.Same(existing, Resources.FindObjectsOfTypeAll<Volume>().Single());
-            Assert.True(existing.profile.TryGet<ColorAdjustments>(out var colour) && colour.saturation.value == -100f);
+            Assert.Equal(-100f, colour.saturation.value);
+            // Resume gives the scene's volume its own values back.
+            Run("x");
+            existing.profile.TryGet<Bloom>(out var bloom);
+            Assert.Equal((true, 20f, true, 2f), (existing.enabled, colour.saturation.value, bloom.active, bloom.intensity.value));
         }
 
         [Fact]
@@ -170,14 +179,18 @@ namespace TimeFreeze.Tests
         [Fact]
         public void Resume_PutsEverythingBack()
         {
+            var maxStep = typeof(TimeManager).GetField("max_timeScaleStep", BindingFlags.NonPublic | BindingFlags.Static);
+            maxStep.SetValue(null, 3);
             Start("body crate 2 1 0 0", "npc grunt", "light lamp point 2", "x", "x");
+            Assert.Equal(3, maxStep.GetValue(null));
             AssertFrozen("crate", false);
             Assert.Equal(new Vector3(1, 0, 0), Body("crate").velocity);
             Assert.True(Resources.FindObjectsOfTypeAll<BehaviourPuppet>().Single().enabled);
             Assert.True(Resources.FindObjectsOfTypeAll<Animator>().Single().enabled);
             Assert.True(TimeManager.slowMoEnabled && _host.Vitals.slowTimeEnabled);
-            Resources.FindObjectsOfTypeAll<Volume>().Single().profile.TryGet<Bloom>(out var bloom);
-            Assert.False(bloom.active);
+            var volume = Resources.FindObjectsOfTypeAll<Volume>().Single();
+            volume.profile.TryGet<ColorAdjustments>(out var colour);
+            Assert.Equal((false, 0f), (volume.enabled, colour.saturation.value));
             Assert.False(RenderSettings.fog);
             Assert.Equal((2f, Color.white), (Resources.FindObjectsOfTypeAll<Light>().Single().intensity, Resources.FindObjectsOfTypeAll<Light>().Single().color));
         }
@@ -190,14 +203,16 @@ namespace TimeFreeze.Tests
         }
 
         [Fact]
-        public void Resume_KinematicBodiesStayStillButLightOrShellLikeOnesAreFreed()
+        public void Resume_KinematicBodiesStayStillButLightOrShellLikeOnesMadeKinematicWhileFrozenAreFreed()
         {
-            Start("body anvil 5 1 0 0 kinematic", "body pebble 0.3 0 0 0 kinematic", "body Shell 5 0 0 0 kinematic", "npc grunt");
+            Start("body anvil 5 1 0 0 kinematic", "body pebble 0.3 0 0 0 kinematic", "x",
+                "body chip 0.3 0 0 0 kinematic", "body Shell 5 0 0 0 kinematic", "npc grunt");
             Body("grunt").isKinematic = true;
             Body("grunt").mass = 0.1f;
-            Run("x", "x");
+            Run("x");
             AssertFrozen("anvil", true);
-            AssertFrozen("pebble", false);
+            AssertFrozen("pebble", true);
+            AssertFrozen("chip", false);
             AssertFrozen("Shell", false);
             AssertFrozen("grunt", true);
         }
@@ -214,12 +229,15 @@ namespace TimeFreeze.Tests
         [Fact]
         public void Grab_HeldBodyMovesAndKeepsItsReleaseSpeedThroughResume()
         {
-            Start("body crate 2 1 0 0", "x", "grab left crate", "frames 3");
+            Start("body crate 2 1 0 0", "npc grunt", "x", "grab left crate", "grab right grunt", "frames 3");
             AssertFrozen("crate", false);
             Run("move crate 3 0 0", "release left", "frames 3");
             AssertFrozen("crate", true);
             Run("x");
             Assert.Equal(new Vector3(3, 0, 0), Body("crate").velocity);
+            // An NPC still held at resume runs again.
+            Assert.True(Resources.FindObjectsOfTypeAll<BehaviourPuppet>().Single().enabled);
+            Assert.True(Resources.FindObjectsOfTypeAll<Animator>().Single().enabled);
         }
 
         [Fact]
