@@ -21,7 +21,7 @@ namespace TimeFreezeMod
 {
     public class TimeFreezeController : MelonMod
     {
-        private volatile bool _pendingToggleMod;
+        private volatile bool _pendingToggleFreeze;
         private volatile bool _modEnabled = true;
         private readonly List<FrozenRigidbody> _frozenObjects = new List<FrozenRigidbody>(256);
         /// <summary>
@@ -525,14 +525,14 @@ namespace TimeFreezeMod
 
             if (Player.LeftController != null && Player.LeftController.GetAButtonDown())
             {
-                _pendingToggleMod = true;
+                _pendingToggleFreeze = true;
             }
 
             // Set and consumed in the same frame, so one press toggles only once.
-            if (_pendingToggleMod)
+            if (_pendingToggleFreeze)
             {
                 ToggleFreeze();
-                _pendingToggleMod = false;
+                _pendingToggleFreeze = false;
             }
             
             // Check for held objects each frame while frozen (every 3rd frame for performance)
