@@ -350,41 +350,41 @@ namespace TimeFreezeMod
             try
             {
                 string modDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                string embeddedSoundsDir = Path.Combine(modDir!, "Sounds");
+                string modSoundsDir = Path.Combine(modDir!, "Sounds");
                 string gameDir = (string)typeof(MelonUtils).GetProperty("GameDirectory", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)!.GetValue(null);
-                string tfResDir = Path.Combine(gameDir, "UserData", "TimeFreeze", "Sounds");
+                string userDataSoundsDir = Path.Combine(gameDir, "UserData", "TimeFreeze", "Sounds");
 
                 string[] stopNames = new[] {
-                    Path.Combine(embeddedSoundsDir, "time-stop.wav"),
-                    Path.Combine(embeddedSoundsDir, "freeze_stop.wav"),
-                    Path.Combine(embeddedSoundsDir, "time stop.wav"),
-                    Path.Combine(embeddedSoundsDir, "freeze_stop.mp3"),
-                    Path.Combine(embeddedSoundsDir, "time stop.mp3"),
-                    Path.Combine(tfResDir, "freeze_stop.wav"),
-                    Path.Combine(tfResDir, "freeze_stop.mp3"),
-                    Path.Combine(tfResDir, "time stop.wav"),
-                    Path.Combine(tfResDir, "time stop.mp3")
+                    Path.Combine(modSoundsDir, "time-stop.wav"),
+                    Path.Combine(modSoundsDir, "freeze_stop.wav"),
+                    Path.Combine(modSoundsDir, "time stop.wav"),
+                    Path.Combine(modSoundsDir, "freeze_stop.mp3"),
+                    Path.Combine(modSoundsDir, "time stop.mp3"),
+                    Path.Combine(userDataSoundsDir, "freeze_stop.wav"),
+                    Path.Combine(userDataSoundsDir, "freeze_stop.mp3"),
+                    Path.Combine(userDataSoundsDir, "time stop.wav"),
+                    Path.Combine(userDataSoundsDir, "time stop.mp3")
                 };
                 string[] resumeNames = new[] {
-                    Path.Combine(embeddedSoundsDir, "time-resume.wav"),
-                    Path.Combine(embeddedSoundsDir, "freeze_resume.wav"),
-                    Path.Combine(embeddedSoundsDir, "time resume.wav"),
-                    Path.Combine(embeddedSoundsDir, "freeze_resume.mp3"),
-                    Path.Combine(embeddedSoundsDir, "time resume.mp3"),
-                    Path.Combine(tfResDir, "freeze_resume.wav"),
-                    Path.Combine(tfResDir, "freeze_resume.mp3"),
-                    Path.Combine(tfResDir, "time resume.wav"),
-                    Path.Combine(tfResDir, "time resume.mp3")
+                    Path.Combine(modSoundsDir, "time-resume.wav"),
+                    Path.Combine(modSoundsDir, "freeze_resume.wav"),
+                    Path.Combine(modSoundsDir, "time resume.wav"),
+                    Path.Combine(modSoundsDir, "freeze_resume.mp3"),
+                    Path.Combine(modSoundsDir, "time resume.mp3"),
+                    Path.Combine(userDataSoundsDir, "freeze_resume.wav"),
+                    Path.Combine(userDataSoundsDir, "freeze_resume.mp3"),
+                    Path.Combine(userDataSoundsDir, "time resume.wav"),
+                    Path.Combine(userDataSoundsDir, "time resume.mp3")
                 };
                 string[] scrubNames = new[] {
-                    Path.Combine(embeddedSoundsDir, "freeze_scrub.wav"),
-                    Path.Combine(embeddedSoundsDir, "time scrub.wav"),
-                    Path.Combine(embeddedSoundsDir, "freeze_scrub.mp3"),
-                    Path.Combine(embeddedSoundsDir, "time scrub.mp3"),
-                    Path.Combine(tfResDir, "freeze_scrub.wav"),
-                    Path.Combine(tfResDir, "freeze_scrub.mp3"),
-                    Path.Combine(tfResDir, "time scrub.wav"),
-                    Path.Combine(tfResDir, "time scrub.mp3")
+                    Path.Combine(modSoundsDir, "freeze_scrub.wav"),
+                    Path.Combine(modSoundsDir, "time scrub.wav"),
+                    Path.Combine(modSoundsDir, "freeze_scrub.mp3"),
+                    Path.Combine(modSoundsDir, "time scrub.mp3"),
+                    Path.Combine(userDataSoundsDir, "freeze_scrub.wav"),
+                    Path.Combine(userDataSoundsDir, "freeze_scrub.mp3"),
+                    Path.Combine(userDataSoundsDir, "time scrub.wav"),
+                    Path.Combine(userDataSoundsDir, "time scrub.mp3")
                 };
 
                 // Paths are tried in list order, mod folder before the UserData folder. The first
